@@ -456,6 +456,7 @@ public class FormMain : System.Windows.Forms.Form
 
         // установка приоритета
         threadOperateBmps.Priority = System.Threading.ThreadPriority.BelowNormal;
+        threadOperateBmps.IsBackground = true;
         threadOperateBmps.Start();
 
         // запуск потока обработки пробок
@@ -464,9 +465,10 @@ public class FormMain : System.Windows.Forms.Form
             new System.Threading.ThreadStart(OperateTraf));
 
         threadTraf.Priority = System.Threading.ThreadPriority.Normal;
+        threadTraf.IsBackground = true;
         threadTraf.Start();
                 
-        string execute_dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+        string execute_dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         string configfilepath = System.IO.Path.Combine(execute_dir, "synevia.inf");
 
         string comport;
@@ -606,7 +608,7 @@ public class FormMain : System.Windows.Forms.Form
 
             // очищение массива: смотрим, содержатся ли фотографии в новом рабочем окне, и определяем, нужно ли освобождать ресурсы.
             
-            strBmpCurPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetCallingAssembly().GetName().CodeBase);
+            strBmpCurPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             strBmpCurDir = System.IO.Path.Combine(strBmpCurPath, strMapsDir);
                                   
             for (i = 0; i < MAX_MAPS; ++i)
@@ -717,7 +719,7 @@ public class FormMain : System.Windows.Forms.Form
                 string strFilePath;
                 string filepath;
 
-                strFilePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetCallingAssembly().GetName().CodeBase);
+                strFilePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
                 filepath = System.IO.Path.Combine(strFilePath, "Syneviatmp.tmp");
                 FileDownloader.DownloadFile("http://www.trafficmap.example/Synevia.exe", filepath);
