@@ -27,6 +27,21 @@ namespace Synevia.Tests
                     Harness.Pixel(Harness.Dish, bmp, 10, 10);
                     Harness.Pixel(Circle, bmp, half.Width, half.Height);
                 }
+
+                // a sentence with a wrong checksum is passed over; a void fix takes the mark and the colour away
+                OpenNETCF.IO.Serial.GPS.GPS gps = h.Get<OpenNETCF.IO.Serial.GPS.GPS>("gps");
+                OpenNETCF.IO.Serial.GPS.Position fix = gps.Pos;
+                string moved = Receiver.Rmc(3100, 2000);
+                rx.Send(moved.Substring(0, moved.Length - 1) + (moved.EndsWith("0") ? "1" : "0"));
+                rx.Send("$GPRMC,120026,V,,,,,,,141226,,*34");
+                Harness.Until(() => gps.GpsState != OpenNETCF.IO.Serial.GPS.StatusType.OK);
+                Assert.Same(fix, gps.Pos);
+                h.Tick();
+                using (Bitmap bmp = h.Draw())
+                {
+                    Harness.Pixel(Harness.Grey, bmp, 10, 10);
+                    Harness.Pixel(Color.White, bmp, half.Width, half.Height);
+                }
             }
         }
 

@@ -176,8 +176,8 @@ namespace Synevia.Tests
             Harness.Run("mkfifo", Port);
         }
 
-        // a valid fix at map pixel (x, y); waits until the program's GPS has read it
-        public void Fix(Harness h, int x, int y)
+        // the sentence of a valid fix at map pixel (x, y)
+        public static string Rmc(int x, int y)
         {
             double lat = 54.702614 - y / 26613.638955411025, lon = 39.537675 + x / 15855.829403020361;
             string body = string.Format(CultureInfo.InvariantCulture, "GPRMC,120000,A,{0:00}{1:00.0000},N,{2:000}{3:00.0000},E,0.0,0.0,141226,,",
@@ -185,13 +185,23 @@ namespace Synevia.Tests
             int sum = 0;
             foreach (char c in body)
                 sum ^= c;
+            return "$" + body + "*" + sum.ToString("X2");
+        }
 
-            if (writer == null)
-                writer = new StreamWriter(new FileStream(Port, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true, NewLine = "\r\n" };
+        // sends a valid fix and waits until the program's GPS has read it
+        public void Fix(Harness h, int x, int y)
+        {
             OpenNETCF.IO.Serial.GPS.GPS gps = h.Get<OpenNETCF.IO.Serial.GPS.GPS>("gps");
             OpenNETCF.IO.Serial.GPS.Position before = gps.Pos;
-            writer.WriteLine("$" + body + "*" + sum.ToString("X2"));
+            Send(Rmc(x, y));
             Harness.Until(() => gps.Pos != before);
+        }
+
+        public void Send(string sentence)
+        {
+            if (writer == null)
+                writer = new StreamWriter(new FileStream(Port, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true, NewLine = "\r\n" };
+            writer.WriteLine(sentence);
         }
 
         public void Dispose()

@@ -106,6 +106,7 @@ namespace Synevia.Tests
             File.WriteAllText(Path.Combine(Harness.Dir, "synevia.inf"), "/nonexistent/gps\n4800\n");
             ProcessStartInfo info = new ProcessStartInfo("mono", "Synevia.exe") { WorkingDirectory = Harness.Dir, UseShellExecute = false };
             using (Process program = Process.Start(info))
+            try
             {
                 string window = "";
                 Harness.Until(() => (window = Harness.Run("xdotool", "search --name ^Synevia$")) != "");
@@ -117,6 +118,11 @@ namespace Synevia.Tests
                     return program.WaitForExit(500);
                 });
                 Assert.Equal(0, program.ExitCode);
+            }
+            finally
+            {
+                if (!program.HasExited)
+                    program.Kill();
             }
         }
     }
