@@ -112,7 +112,7 @@ namespace Synevia.Tests
         [Fact]
         public void PortSearch_AnUnopenablePortMovesOnToTheNextAndTheProgramKeepsRunning()
         {
-            using (Harness h = new Harness("/nonexistent/gps"))
+            using (Harness h = new Harness(Harness.NoPort))
             {
                 OpenNETCF.IO.Serial.GPS.GPS gps = h.Get<OpenNETCF.IO.Serial.GPS.GPS>("gps");
                 Harness.Until(() => gps.ComPort == "COM19:");

@@ -33,9 +33,9 @@ namespace Synevia.Tests
             Tiles("nmaps", 50, new[] { "7_5", "8_5", "7_6" });
         }
 
-        public Harness(string port = "/nonexistent/gps", string version = "0", string traffic = "")
+        public Harness(string port = NoPort, string version = "0", string traffic = "")
         {
-            File.WriteAllText(Path.Combine(Dir, "synevia.inf"), port + "\n4800\n");
+            Settings(port);
             Service.Answer("curver.php", 200, version);
             Service.Answer("trafficm.php", 200, traffic);
             Form = new FormMain();
@@ -45,6 +45,11 @@ namespace Synevia.Tests
             Until(() => Get<bool>("bBmpLoaded"));
             Draw().Dispose(); // the first paint places the buttons
         }
+
+        public const string NoPort = "/nonexistent/gps";
+
+        // synevia.inf beside the program: the GPS port and the baud rate
+        public static void Settings(string port) => File.WriteAllText(Path.Combine(Dir, "synevia.inf"), port + "\n4800\n");
 
         public static Color Tile(string name, int blue)
         {
@@ -122,7 +127,7 @@ namespace Synevia.Tests
     static class Service
     {
         static readonly Dictionary<string, KeyValuePair<int, string>> answers = new Dictionary<string, KeyValuePair<int, string>>();
-        public static readonly List<string> Asked = new List<string>();
+        static readonly List<string> asked = new List<string>();
 
         static Service()
         {
@@ -140,7 +145,7 @@ namespace Synevia.Tests
                     KeyValuePair<int, string> answer;
                     lock (answers)
                     {
-                        Asked.Add(name);
+                        asked.Add(name);
                         if (!answers.TryGetValue(name, out answer))
                             answer = new KeyValuePair<int, string>(404, "");
                     }
@@ -161,7 +166,13 @@ namespace Synevia.Tests
         public static bool WasAsked(string name)
         {
             lock (answers)
-                return Asked.Contains(name);
+                return asked.Contains(name);
+        }
+
+        public static void Forget()
+        {
+            lock (answers)
+                asked.Clear();
         }
     }
 

@@ -103,7 +103,7 @@ namespace Synevia.Tests
         [Fact]
         public void Exit_TopRightButtonEndsTheProcessWithCodeZero()
         {
-            File.WriteAllText(Path.Combine(Harness.Dir, "synevia.inf"), "/nonexistent/gps\n4800\n");
+            Harness.Settings(Harness.NoPort);
             ProcessStartInfo info = new ProcessStartInfo("mono", "Synevia.exe") { WorkingDirectory = Harness.Dir, UseShellExecute = false };
             using (Process program = Process.Start(info))
             try

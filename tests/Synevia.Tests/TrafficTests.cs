@@ -59,14 +59,14 @@ namespace Synevia.Tests
             File.Delete(update);
             File.WriteAllText(part, "left from before");
             Service.Answer("Synevia.exe", 404, "");
-            Service.Asked.Clear();
+            Service.Forget();
             using (new Harness(version: "1"))
                 Harness.Until(() => Service.WasAsked("trafficm.php"));
             Assert.True(Service.WasAsked("Synevia.exe"));
             Assert.False(File.Exists(part));
             Assert.False(File.Exists(update));
 
-            Service.Asked.Clear();
+            Service.Forget();
             using (new Harness(version: "0"))
                 Harness.Until(() => Service.WasAsked("trafficm.php"));
             Assert.False(Service.WasAsked("Synevia.exe"));
