@@ -216,8 +216,9 @@ public class FormMain : System.Windows.Forms.Form
         if (maxj >= 15) maxj = 15 - 1;
 
         // рисование загруженных фрагментов карты
-        for (int i = curindex.X; i <= maxi; ++i)
-            for (int j = curindex.Y; j <= maxj; ++j)
+        lock (arrBmps)
+        for (int i = Math.Max(curindex.X, 0); i <= maxi; ++i)
+            for (int j = Math.Max(curindex.Y, 0); j <= maxj; ++j)
                 if (arrBmps[i, j] != null)
                     graphicsBack.DrawImage(arrBmps[i, j],
                                         (i - curindex.X) * W - curmappos.X % W,
@@ -271,6 +272,7 @@ public class FormMain : System.Windows.Forms.Form
                                               tl.x2 - curmappos.X, tl.y2 - curmappos.Y);
                     }
                 } while (++i < arrLines.Count);
+                penT.Dispose();
 
             }
         }
@@ -336,6 +338,9 @@ public class FormMain : System.Windows.Forms.Form
                 graphicsBack.FillEllipse(br1, cursatpos.X - curmappos.X - 7, cursatpos.Y - curmappos.Y - 7, 15, 15);
                 graphicsBack.DrawEllipse(penDir, cursatpos.X - curmappos.X - 7, cursatpos.Y - curmappos.Y - 7, 15, 15);
             }
+            penDir.Dispose();
+            br1.Dispose();
+            br2.Dispose();
             #endregion
         }
 
@@ -415,6 +420,10 @@ public class FormMain : System.Windows.Forms.Form
 
         // Из обратного массива копируется на передний экран
         g.DrawImage(bmpBack, rectSource, rectDest, System.Drawing.GraphicsUnit.Pixel);
+
+        font.Dispose();
+        brush.Dispose();
+        imageAtt.Dispose();
     }
     
     void FormMain_Load(object sender, System.EventArgs e)
@@ -611,6 +620,7 @@ public class FormMain : System.Windows.Forms.Form
             strBmpCurPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             strBmpCurDir = System.IO.Path.Combine(strBmpCurPath, strMapsDir);
                                   
+            lock (arrBmps)
             for (i = 0; i < MAX_MAPS; ++i)
 				for (j = 0; j < MAX_MAPS; ++j)
                 {
@@ -626,10 +636,10 @@ public class FormMain : System.Windows.Forms.Form
                 }
 
             // определение необхимых координат в массиве изображений: смотрим в какую сторону будем перетаскивать окно
-            if (curindexmove.X < 0) { needXEnd = curindex.X + counti; }
-            if (curindexmove.Y < 0) { needYEnd = curindex.Y + countj; }
-            if (curindexmove.X > 0) { needXBeg = curindex.X; }
-            if (curindexmove.Y > 0) { needYBeg = curindex.Y; }
+            if (curindexmove.X < 0) { needXEnd = Math.Min(curindex.X + counti, MAX_MAPS - 1); }
+            if (curindexmove.Y < 0) { needYEnd = Math.Min(curindex.Y + countj, MAX_MAPS - 1); }
+            if (curindexmove.X > 0) { needXBeg = Math.Max(curindex.X, 0); }
+            if (curindexmove.Y > 0) { needYBeg = Math.Max(curindex.Y, 0); }
 
             // добавление фотографий в массив в соответствии с необходимыми координатами
 		    for(i = needXBeg; i <= needXEnd; ++i)
@@ -659,7 +669,7 @@ public class FormMain : System.Windows.Forms.Form
                 bmpDishGray = (System.Drawing.Bitmap)resMng.GetObject("dish_gray");
                 bmpExit = (System.Drawing.Bitmap)resMng.GetObject("exit");
                 bmpDay = (System.Drawing.Bitmap)resMng.GetObject("day");
-                bmpNight = (System.Drawing.Bitmap)resMng.GetObject("day");
+                bmpNight = (System.Drawing.Bitmap)resMng.GetObject("night");
                 bmpGoal = (System.Drawing.Bitmap)resMng.GetObject("goal");
                 bmpTraf = (System.Drawing.Bitmap)resMng.GetObject("traf");
                 bmpTrafGray = (System.Drawing.Bitmap)resMng.GetObject("traf_gray");
@@ -689,14 +699,14 @@ public class FormMain : System.Windows.Forms.Form
         }
 
         s = "";
-        return -1;
+        return v != "" ? Convert.ToInt32(v) : -1;
         
     }
 
     void OperateTraf()
     {
         System.Net.HttpWebRequest webrequest;
-        System.Net.HttpWebResponse webResponse;
+        System.Net.HttpWebResponse webResponse = null;
         System.IO.Stream stream; 
         System.IO.StreamReader sreader;
         string s;
@@ -722,18 +732,20 @@ public class FormMain : System.Windows.Forms.Form
                 strFilePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
                 filepath = System.IO.Path.Combine(strFilePath, "Syneviatmp.tmp");
-                FileDownloader.DownloadFile("http://www.trafficmap.example/Synevia.exe", filepath);
-             
-                string filepath1 = System.IO.Path.Combine(strFilePath, "Synevia.tmp");
-                if (System.IO.File.Exists(filepath1))
-                  System.IO.File.Delete(filepath1);
+                if (FileDownloader.DownloadFile("http://www.trafficmap.example/Synevia.exe", filepath))
+                {
+                    string filepath1 = System.IO.Path.Combine(strFilePath, "Synevia.tmp");
+                    if (System.IO.File.Exists(filepath1))
+                      System.IO.File.Delete(filepath1);
 
-                System.IO.File.Move(filepath, filepath1);
-                
+                    System.IO.File.Move(filepath, filepath1);
+                }
             }
         }
         catch (Exception errexception)
         {
+            if (webResponse != null)
+                webResponse.Close();
         }
      
         do
@@ -772,7 +784,7 @@ public class FormMain : System.Windows.Forms.Form
                         y = get_Number(ref s) + iLat;
                         target_x = get_Number(ref s);
 
-                        while (target_x != 0)
+                        while (target_x != 0 && s.Length > 0)
                         {
                             target_x += iLon;
 
@@ -798,6 +810,9 @@ public class FormMain : System.Windows.Forms.Form
             }
             catch (Exception excp)
             {
+                if (webResponse != null)
+                    webResponse.Close();
+
                 lock (arrLines)
                 {
                     arrLines.Clear();
@@ -932,6 +947,7 @@ public class FormMain : System.Windows.Forms.Form
                     else
                         strMapsDir = "nmaps";
 
+                    lock (arrBmps)
                     for (int i = 0; i < MAX_MAPS; ++i)
                         for (int j = 0; j < MAX_MAPS; ++j)
                             // очистка

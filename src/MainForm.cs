@@ -85,9 +85,9 @@ namespace Synevia
             }
 
             // Deletion runs only after the finally block, because the open write handle with
-            // FileShare.None would block File.Delete. On any failure, even before File.Open, an
-            // existing file at this path is removed too.
-            if (!isDownloaded && File.Exists(destination))
+            // FileShare.None would block File.Delete. A failure before File.Open leaves an
+            // existing file at this path untouched.
+            if (!isDownloaded && null != file && File.Exists(destination))
                 File.Delete(destination);
 
             return isDownloaded;

@@ -71,6 +71,24 @@ namespace Synevia.Tests
                 Harness.Until(() => tiles[12, 5] != null && tiles[7, 5] == null);
                 using (Bitmap bmp = h.Draw())
                     Harness.Pixel(Harness.Tile("12_5", 200), bmp, 200, 20);   // 12_5 now starts at (134, -280)
+
+                // past the right and bottom edges, then back: the loader keeps to the 15 x 15 grid
+                h.Drag(-2400, -1880);
+                Harness.Until(() => tiles[12, 5] == null);
+                h.Drag(-1700, 120);
+                Assert.Equal(new Point(4700, 1830), h.Get<Point>("curmappos"));
+                Harness.Until(() => tiles[12, 5] != null);
+
+                // past the left and top edges, then a little back: no index below 0 is looked up
+                h.Drag(3800, 2050);
+                Assert.Equal(new Point(-800, -100), h.Get<Point>("curmappos"));
+                h.Draw().Dispose();
+                Harness.Until(() => tiles[0, 0] != null);
+                h.Drag(3400, 2050);
+                using (Bitmap bmp = h.Draw())
+                    Harness.Pixel(Harness.Tile("0_0", 200), bmp, 420, 120);   // 0_0 starts at (400, 100)
+                h.Drag(300, 150);
+                Harness.Until(() => tiles[7, 5] != null);
             }
         }
 

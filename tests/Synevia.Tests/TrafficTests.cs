@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace Synevia.Tests
@@ -20,11 +21,14 @@ namespace Synevia.Tests
         [Fact]
         public void Overlay_ServiceNumbersBecomeColouredLines_ClearedWhenTheServiceFails()
         {
-            // type, x y, then x y pairs until 0; the program adds (1560, 998) to each point
-            using (Harness h = new Harness(traffic: "1 1190 852 1390 852 0\r\n3 1190 902 1290 902 1390 902 0\r\n"))
+            // type, x y, then x y pairs until 0; the program adds (1560, 998) to each point.
+            // The answer is cut off after the last point.
+            using (Harness h = new Harness(traffic: "1 1190 852 1390 852 0\r\n3 1190 902 1290 902 1390 902"))
             {
                 List<TrafLine> lines = h.Get<List<TrafLine>>("arrLines");
                 Harness.Until(() => lines.Count == 3);
+                Thread.Sleep(200);
+                Assert.Equal(3, lines.Count);
                 Assert.Equal(new TrafLine { color = 1, x1 = 2750, y1 = 1850, x2 = 2950, y2 = 1850 }, lines[0]);
                 Assert.Equal(new TrafLine { color = 3, x1 = 2750, y1 = 1900, x2 = 2850, y2 = 1900 }, lines[1]);
                 Assert.Equal(new TrafLine { color = 3, x1 = 2850, y1 = 1900, x2 = 2950, y2 = 1900 }, lines[2]);
@@ -45,7 +49,7 @@ namespace Synevia.Tests
         }
 
         [Fact]
-        public void UpdateCheck_DownloadsTheExeOnlyForANewerVersion_LeavesNoPartialFile()
+        public void UpdateCheck_DownloadsTheExeOnlyForANewerVersion_KeepsTheFilesWhenTheDownloadFails()
         {
             string update = Path.Combine(Harness.Dir, "Synevia.tmp"), part = Path.Combine(Harness.Dir, "Syneviatmp.tmp");
             File.Delete(update);
@@ -56,15 +60,14 @@ namespace Synevia.Tests
             Assert.Equal("new program", File.ReadAllText(update));
             Assert.False(File.Exists(part));
 
-            File.Delete(update);
             File.WriteAllText(part, "left from before");
             Service.Answer("Synevia.exe", 404, "");
             Service.Forget();
             using (new Harness(version: "1"))
                 Harness.Until(() => Service.WasAsked("trafficm.php"));
             Assert.True(Service.WasAsked("Synevia.exe"));
-            Assert.False(File.Exists(part));
-            Assert.False(File.Exists(update));
+            Assert.Equal("left from before", File.ReadAllText(part));
+            Assert.Equal("new program", File.ReadAllText(update));
 
             Service.Forget();
             using (new Harness(version: "0"))
