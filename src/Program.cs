@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Net;
-using OpenNETCF.IO.Serial;
-using System.Threading;
 using System.IO;
 
 namespace Synevia
