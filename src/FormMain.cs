@@ -203,9 +203,6 @@ public class FormMain : System.Windows.Forms.Form
 
         // Рисование карты с учетом ресурсов
 
-        System.Drawing.Font font = new System.Drawing.Font("Arial", 16, System.Drawing.FontStyle.Regular);
-        System.Drawing.Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.Blue);
-
         // максимально возможные по ресурсам координаты карты
         int maxi = curindex.X + counti;
         int maxj = curindex.Y + countj;
@@ -300,8 +297,6 @@ public class FormMain : System.Windows.Forms.Form
                 // Нахождение угла в радианах в соответствии с системой координат экрана
                 double dq = curdirection / 180.0;
                 dq = dq * Math.PI;
-                double k = Math.Tan(dq);
-                double d = cursatpos.Y - Math.Tan(dq) * cursatpos.X;
 
                 // Координаты отрицательной стрелки
                 int x0_ = Convert.ToInt32(cursatpos.X + Math.Cos(dq) * arrow_2len);
@@ -421,8 +416,6 @@ public class FormMain : System.Windows.Forms.Form
         // Из обратного массива копируется на передний экран
         g.DrawImage(bmpBack, rectSource, rectDest, System.Drawing.GraphicsUnit.Pixel);
 
-        font.Dispose();
-        brush.Dispose();
         imageAtt.Dispose();
     }
     
@@ -447,8 +440,6 @@ public class FormMain : System.Windows.Forms.Form
         arrLines = new System.Collections.Generic.List<TrafLine>();
         
         // начальная центральная точка
-        double XPos = 39.43909926736111;
-        double YPos = 54.74018871880021;
         curmappos.X = 2700; 
         curmappos.Y = 1800; 
 
@@ -491,7 +482,7 @@ public class FormMain : System.Windows.Forms.Form
         }
     
         gps = new OpenNETCF.IO.Serial.GPS.GPS();
-        gps.ComPort = (string)comport;
+        gps.ComPort = comport;
         switch (Convert.ToInt32(baudrate))
         {
             case 2400 : gps.BaudRate = OpenNETCF.IO.Serial.BaudRates.CBR_2400;
@@ -591,10 +582,8 @@ public class FormMain : System.Windows.Forms.Form
     {
         int needXBeg, needYBeg, needXEnd, needYEnd;
         int i, j;
-        System.Drawing.Bitmap bmp;
         string strBmpCurPath;
         string strBmpCurDir;
-        string directory;
 
         do
         {
@@ -654,9 +643,7 @@ public class FormMain : System.Windows.Forms.Form
 
                     // данные - не просто маркеры, так что при изменении их с помощью массива - нужно
                     // убирать
-                    bmp = new System.Drawing.Bitmap(strBmpCurPath);
-
-                    arrBmps[i, j] = bmp;
+                    arrBmps[i, j] = new System.Drawing.Bitmap(strBmpCurPath);
 			    }
 
             // загрузка графических ресурсов
@@ -742,7 +729,7 @@ public class FormMain : System.Windows.Forms.Form
                 }
             }
         }
-        catch (Exception errexception)
+        catch (Exception)
         {
             if (webResponse != null)
                 webResponse.Close();
@@ -808,7 +795,7 @@ public class FormMain : System.Windows.Forms.Form
 
                 }
             }
-            catch (Exception excp)
+            catch (Exception)
             {
                 if (webResponse != null)
                     webResponse.Close();

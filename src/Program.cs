@@ -46,7 +46,7 @@ namespace Synevia
                 request.Timeout = 100000;
 
                 // Get the stream containing content returned by the server
-                response = (WebResponse)request.GetResponse();
+                response = request.GetResponse();
                 stream = response.GetResponseStream();
 
                 // FileMode.Create truncates any existing file at this path.
@@ -56,11 +56,9 @@ namespace Synevia
                 int bufferSize = 2048 * 5;
                 byte[] buffer = new byte[bufferSize];
                 int bytesRead = 0;
-                int totalRead = 0;
 
                 while ((bytesRead = stream.Read(buffer, 0, bufferSize)) > 0)
                 {
-                    totalRead += bytesRead;
                     file.Write(buffer, 0, bytesRead);
                 }
 
