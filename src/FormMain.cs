@@ -209,8 +209,8 @@ public class FormMain : System.Windows.Forms.Form
 
                 
         // проверка правильности инцидексов
-        if (maxi >= 15) maxi = 15 - 1;
-        if (maxj >= 15) maxj = 15 - 1;
+        if (maxi >= MAX_MAPS) maxi = MAX_MAPS - 1;
+        if (maxj >= MAX_MAPS) maxj = MAX_MAPS - 1;
 
         // рисование загруженных фрагментов карты
         lock (arrBmps)
@@ -587,15 +587,15 @@ public class FormMain : System.Windows.Forms.Form
 
         do
         {
-            needXBeg = curindex.X - (RESERVE_MAPS); // 3
-            needYBeg = curindex.Y - (RESERVE_MAPS); // 3
+            needXBeg = curindex.X - RESERVE_MAPS;
+            needYBeg = curindex.Y - RESERVE_MAPS;
 
             // проверка правильности инцидексов
             if (needXBeg < 0) needXBeg = 0;
             if (needYBeg < 0) needYBeg = 0;
 
-            needXEnd = curindex.X + counti + RESERVE_MAPS - 1;  // 3
-            needYEnd = curindex.Y + countj + RESERVE_MAPS - 1;  // 3
+            needXEnd = curindex.X + counti + RESERVE_MAPS - 1;
+            needYEnd = curindex.Y + countj + RESERVE_MAPS - 1;
         
             // максимально возможные по ресурсам координаты карты
             if (needXEnd >= MAX_MAPS) 
