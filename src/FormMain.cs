@@ -713,19 +713,19 @@ public class FormMain : System.Windows.Forms.Form
 
             if (Convert.ToInt32(s) > cur_ver)
             {
-                string strFilePath;
-                string filepath;
+                string strFileDir;
+                string downloadpath;
 
-                strFilePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                strFileDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
-                filepath = System.IO.Path.Combine(strFilePath, "Syneviatmp.tmp");
-                if (FileDownloader.DownloadFile("http://www.trafficmap.example/Synevia.exe", filepath))
+                downloadpath = System.IO.Path.Combine(strFileDir, "Syneviatmp.tmp");
+                if (FileDownloader.DownloadFile("http://www.trafficmap.example/Synevia.exe", downloadpath))
                 {
-                    string filepath1 = System.IO.Path.Combine(strFilePath, "Synevia.tmp");
-                    if (System.IO.File.Exists(filepath1))
-                      System.IO.File.Delete(filepath1);
+                    string updatepath = System.IO.Path.Combine(strFileDir, "Synevia.tmp");
+                    if (System.IO.File.Exists(updatepath))
+                      System.IO.File.Delete(updatepath);
 
-                    System.IO.File.Move(filepath, filepath1);
+                    System.IO.File.Move(downloadpath, updatepath);
                 }
             }
         }
