@@ -199,13 +199,13 @@ namespace Synevia.Tests
             return "$" + body + "*" + sum.ToString("X2");
         }
 
-        // sends a valid fix and waits until the program's GPS has read it
+        // sends a valid fix and waits until the program's GPS has read it and reports OK
         public void Fix(Harness h, int x, int y)
         {
             OpenNETCF.IO.Serial.GPS.GPS gps = h.Get<OpenNETCF.IO.Serial.GPS.GPS>("gps");
             OpenNETCF.IO.Serial.GPS.Position before = gps.Pos;
             Send(Rmc(x, y));
-            Harness.Until(() => gps.Pos != before);
+            Harness.Until(() => gps.Pos != before && gps.GpsState == OpenNETCF.IO.Serial.GPS.StatusType.OK);
         }
 
         public void Send(string sentence)
